@@ -91,6 +91,7 @@ namespace plugins
             if (url.StartsWith("https"))
             {
                 ws.ClientCertificates.Add(certificado);
+                ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
             }
 
             string g_resposta = ws.run(Funcoes.FunGenericas.BuscaChaveConfigurador((envio)), s, "5");
@@ -229,6 +230,8 @@ namespace plugins
             )
         {
             Log.WriteLine("plugin_salto BeltaroEnviarLoteRpsSincrono " + VERSAO);
+
+            BeltaroEnviarLoteRps(envio, url, certificado, ref resposta);
         }
 
         public void BeltaroConsultarLoteRps
