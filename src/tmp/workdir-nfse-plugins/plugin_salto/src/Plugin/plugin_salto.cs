@@ -98,6 +98,9 @@ namespace plugins
 
             Log.WriteLine("RESPOSTA\r\n" + g_resposta);
 
+            if (!System.IO.Directory.Exists("lotes"))
+                System.IO.Directory.CreateDirectory("lotes");
+
             XmlDocument d_resposta = new XmlDocument();
 
             try
@@ -115,9 +118,6 @@ namespace plugins
 
                     string codVerif;
 
-                    if (!System.IO.Directory.Exists("lotes"))
-                        System.IO.Directory.CreateDirectory("lotes");
-                    
                     codVerif = envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item + "." + list[0].InnerText;
 
                     DateTime h = DateTime.Now;
