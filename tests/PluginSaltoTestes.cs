@@ -97,6 +97,30 @@ public class PluginSaltoTestes : IDisposable
     }
 
     [Fact]
+    public void EnviarLoteRps_TomadorSemEndereco_SaltoRecebeStaEstrangeiroN()
+    {
+        BeltaroEnviarLoteRpsEnvio envio = Ler<BeltaroEnviarLoteRpsEnvio>("enviar.xml");
+        envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Tomador.Endereco = null;
+
+        Enviar(envio);
+
+        Assert.Equal("N", NotaEmSalto()["DadosTomador"]["StaEstrangeiro"].InnerText);
+    }
+
+    [Fact]
+    public void EnviarLoteRps_OptanteSimplesNacional_SaltoRecebeAAliquota()
+    {
+        BeltaroEnviarLoteRpsEnvio envio = Ler<BeltaroEnviarLoteRpsEnvio>("enviar.xml");
+        tcInfDeclaracaoPrestacaoServico declaracao = envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico;
+        declaracao.OptanteSimplesNacional = 1;
+        declaracao.Servico.Valores.Aliquota = 2.5m;
+
+        Enviar(envio);
+
+        Assert.Equal("2.5", NotaEmSalto()["AliquotaSimplesNascional"].InnerText);
+    }
+
+    [Fact]
     public void EnviarLoteRps_MesmoRpsDeNovo_E98ComAMensagemDeSalto()
     {
         Enviar();

@@ -72,7 +72,7 @@ namespace nfsetipos
 
     public class tcValoresDeclaracaoServico
     {
-        public decimal ValorServicos, ValorPis, ValorCofins, ValorInss, ValorIr, ValorCsll, ValorIss, DescontoIncondicionado, DescontoCondicionado;
+        public decimal ValorServicos, ValorPis, ValorCofins, ValorInss, ValorIr, ValorCsll, ValorIss, Aliquota, DescontoIncondicionado, DescontoCondicionado;
     }
 
     public class tcDadosPrestador { public tcEndereco Endereco; }

@@ -566,7 +566,7 @@ namespace plugins
                     novo.EmissaoNota.DadosTomador.NumCpf = tomador.IdentificacaoTomador.CpfCnpj.Item;
                 }
 
-                novo.EmissaoNota.DadosTomador.StaEstrangeiro = orig.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Tomador.Endereco.Uf == "EX" ? "S" : "N";
+                novo.EmissaoNota.DadosTomador.StaEstrangeiro = orig.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Tomador.Endereco?.Uf == "EX" ? "S" : "N";
                 if (envio.ComplementoRps != null && envio.ComplementoRps.Length > 0)
                 {
                     novo.EmissaoNota.DadosTomador.InscricaoEstadual = envio.ComplementoRps[0].InscricaoEstadualTomador;
@@ -582,7 +582,7 @@ namespace plugins
 
             if (orig.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.OptanteSimplesNacional == 1)
             {
-                novo.EmissaoNota.AliquotaSimplesNascional = valore.ValorIss.ToString();
+                novo.EmissaoNota.AliquotaSimplesNascional = valore.Aliquota.ToString();
             }
             else
             {
