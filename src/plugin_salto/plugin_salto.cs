@@ -108,17 +108,17 @@ namespace plugins
                 d_resposta.LoadXml(g_resposta);
                 Log.WriteLine(g_resposta);
 
-                XmlNodeList list = d_resposta.GetElementsByTagName("NumeroVerificacao", "*");
+                XmlNodeList listVerificacao = d_resposta.GetElementsByTagName("NumeroVerificacao", "*");
 
-                if (list != null && list.Count > 0)
+                if (listVerificacao != null && listVerificacao.Count > 0)
                 {
                     Log.WriteLine("Nota efetivada");
 
-                    XmlNodeList list2 = d_resposta.GetElementsByTagName("NumeroNfse", "*");
+                    XmlNodeList listNumero = d_resposta.GetElementsByTagName("NumeroNfse", "*");
 
                     string codVerif;
 
-                    codVerif = envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item + "." + list[0].InnerText;
+                    codVerif = envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item + "." + listVerificacao[0].InnerText;
 
                     DateTime h = DateTime.Now;
 
@@ -129,8 +129,8 @@ namespace plugins
                     w.WriteLine(((int)envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Tipo).ToString());
                     w.WriteLine(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.DataEmissao.ToString("yyyy-MM-ddTHH:mm:ss"));
                     w.WriteLine(h.ToString("yyyy-MM-ddTHH:mm:ss"));
-                    w.WriteLine(list2[0].InnerText);
-                    w.WriteLine(list[0].InnerText);
+                    w.WriteLine(listNumero[0].InnerText);
+                    w.WriteLine(listVerificacao[0].InnerText);
 
                     w.Close();
 
@@ -145,12 +145,12 @@ namespace plugins
                     w.WriteLine(((int)envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Tipo).ToString());
                     w.WriteLine(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.DataEmissao.ToString("yyyy-MM-ddTHH:mm:ss"));
                     w.WriteLine(h.ToString("yyyy-MM-ddTHH:mm:ss"));
-                    w.WriteLine(list2[0].InnerText);
-                    w.WriteLine(list[0].InnerText);
+                    w.WriteLine(listNumero[0].InnerText);
+                    w.WriteLine(listVerificacao[0].InnerText);
 
                     w.Close();
 
-                    codVerif = envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item + "." + list2[0].InnerText;
+                    codVerif = envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item + "." + listNumero[0].InnerText;
 
                     w = new System.IO.StreamWriter(CaminhoLote(codVerif));
 
@@ -159,16 +159,16 @@ namespace plugins
                     w.WriteLine(((int)envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Tipo).ToString());
                     w.WriteLine(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.DataEmissao.ToString("yyyy-MM-ddTHH:mm:ss"));
                     w.WriteLine(h.ToString("yyyy-MM-ddTHH:mm:ss"));
-                    w.WriteLine(list2[0].InnerText);
-                    w.WriteLine(list[0].InnerText);
+                    w.WriteLine(listNumero[0].InnerText);
+                    w.WriteLine(listVerificacao[0].InnerText);
 
                     w.Close();
 
                     resposta = 
                         "<EnviarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><NumeroLote>" +
-                        list2[0].InnerText + "</NumeroLote><DataRecebimento>" +
+                        listNumero[0].InnerText + "</NumeroLote><DataRecebimento>" +
                         envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.DataEmissao.ToString("yyyy-MM-ddTHH:mm:ss") + 
-                        "</DataRecebimento><Protocolo>" + list[0].InnerText + "</Protocolo></EnviarLoteRpsResposta>";
+                        "</DataRecebimento><Protocolo>" + listVerificacao[0].InnerText + "</Protocolo></EnviarLoteRpsResposta>";
                 }
                 else
                 {
@@ -492,13 +492,13 @@ namespace plugins
 
             novo.EmissaoNota.DataCompetencia = envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.DataEmissao.ToString("dd/MM/yyyy");
 
-            tcValoresDeclaracaoServico valore = orig.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Servico.Valores;
-            decimal valornf = valore.ValorServicos;
+            tcValoresDeclaracaoServico valores = orig.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Servico.Valores;
+            decimal valornf = valores.ValorServicos;
             novo.EmissaoNota.ValorNf = valornf.ToString("N2");
 
             decimal descontoslegais = Convert.ToDecimal(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Servico.Valores.DescontoIncondicionado.ToString("N2"));
             novo.EmissaoNota.DescontosLegais = descontoslegais.ToString("N2");
-            valornf -= valore.DescontoCondicionado + valore.DescontoIncondicionado;
+            valornf -= valores.DescontoCondicionado + valores.DescontoIncondicionado;
 
             decimal valorinss = Convert.ToDecimal(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Servico.Valores.ValorInss.ToString("N2"));
             novo.EmissaoNota.ValorInss = valorinss.ToString("N2");
@@ -509,8 +509,8 @@ namespace plugins
             decimal valorcsll = Convert.ToDecimal(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Servico.Valores.ValorCsll.ToString("N2"));
             novo.EmissaoNota.ValorCsll = valorcsll.ToString("N2");
 
-            decimal valopis = Convert.ToDecimal(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Servico.Valores.ValorPis.ToString("N2"));
-            novo.EmissaoNota.ValorPis = valopis.ToString("N2");
+            decimal valorpis = Convert.ToDecimal(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Servico.Valores.ValorPis.ToString("N2"));
+            novo.EmissaoNota.ValorPis = valorpis.ToString("N2");
 
             decimal valorcofins = Convert.ToDecimal(envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Servico.Valores.ValorCofins.ToString("N2"));
             novo.EmissaoNota.ValorCofins = valorcofins.ToString("N2");
@@ -582,7 +582,7 @@ namespace plugins
 
             if (orig.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.OptanteSimplesNacional == 1)
             {
-                novo.EmissaoNota.AliquotaSimplesNascional = valore.Aliquota.ToString();
+                novo.EmissaoNota.AliquotaSimplesNascional = valores.Aliquota.ToString();
             }
             else
             {
