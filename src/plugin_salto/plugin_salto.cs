@@ -94,7 +94,7 @@ namespace plugins
                 ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
             }
 
-            string g_resposta = ws.run(Funcoes.FunGenericas.BuscaChaveConfigurador((envio)), s, "5");
+            string g_resposta = ws.run(Funcoes.FunGenericas.BuscaChaveConfigurador(envio), s, "5");
 
             Log.WriteLine("RESPOSTA\r\n" + g_resposta);
 
